@@ -538,7 +538,7 @@ namespace BPOS1Lib
             {
                 POSStatus posStatus = new POSStatus();
                 string[] lines = File.ReadAllLines(receiptsFolder + @"\log_" + DateTime.Now.ToString("dd-MM-yyyy") + ".txt").Select(e => e.Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries)[1]).ToArray();
-                for (int i = lines.Length - 1; i > 0; i--)
+                for (int i = lines.Length - 1; i >= 0; i--)
                 {
                     try
                     {
@@ -581,10 +581,14 @@ namespace BPOS1Lib
             {
                 POSStatus posStatus = new POSStatus();
                 string[] lines = File.ReadAllLines(receiptsFolder + @"\log_" + DateTime.Now.ToString("dd-MM-yyyy") + ".txt").Select(e => e.Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries)[1]).ToArray();
-                for (int i = lines.Length - 1; i > 0; i--)
+                for (int i = lines.Length - 1; i >= 0; i--)
                 {
                     try
                     {
+                        if (lines[i].StartsWith(@"PM: ")|| lines[i].StartsWith(@"AM: "))
+                        {
+                            lines[i] = lines[i].Remove(0, 4);
+                        }
                         if (lines[i].StartsWith(@"{"))
                         {
                             posStatus = JsonConvert.DeserializeObject<POSStatus>(lines[i]);
@@ -597,6 +601,7 @@ namespace BPOS1Lib
                                     && posStatus.Amount != 0
                                     && posStatus.emvAID!=null)
                                 {
+                                    totalAmount += posStatus.Amount;
                                 }
                             }
 

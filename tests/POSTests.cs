@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -33,6 +34,7 @@ namespace BPOS1Lib.Tests
 
         public void Dispose()
         {
+            CultureInfo.DefaultThreadCurrentCulture = null;
             terminal.Kill();
             Directory.Delete(folder, true);
         }
@@ -139,6 +141,22 @@ namespace BPOS1Lib.Tests
         public void GetResponseMsg_GivesTheTextOfTheCode()
         {
             Assert.Equal("Підтверджено", pos.GetResponseMsg(0));
+        }
+
+        // The log's times are written in the current culture: a 12-hour one puts "AM: " or "PM: " before the status.
+        [Theory]
+        [InlineData("uk-UA")]
+        [InlineData("en-US")]
+        public async Task TodaysLog_FindsTheInvoiceByRrnAndTotalsTheDay(string culture)
+        {
+            CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = new CultureInfo(culture);
+            await pos.Purchase(1500);
+            string rrn = pos.PosStatus.rrn;
+            uint invoice = pos.PosStatus.InvoiceNum;
+            await pos.Purchase(700);
+            Assert.Equal(invoice, pos.GetInvoiceNumberByRrn(rrn));
+            Assert.Equal(0u, pos.GetInvoiceNumberByRrn("000000000000"));
+            Assert.Equal(2200m, pos.GetTotalToday());
         }
     }
 }
