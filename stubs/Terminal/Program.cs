@@ -112,7 +112,7 @@ namespace Terminal
                 ["InvoiceNum"] = ++lastInvoice,
                 ["rrn"] = lastRrn.ToString(),
                 ["AuthCode"] = random.Next(1000000).ToString("D6"),
-                ["DateTime"] = System.DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss"),
+                ["DateTime"] = Now(),
                 ["pan"] = "4111111111111111",
                 ["ExpDate"] = "12/30",
                 ["CardHolder"] = "TEST CARDHOLDER",
@@ -137,7 +137,7 @@ namespace Terminal
                 ["InvoiceNum"] = invoiceNum,
                 ["rrn"] = txn["rrn"],
                 ["AuthCode"] = txn["AuthCode"],
-                ["DateTime"] = System.DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss")
+                ["DateTime"] = Now()
             };
             receipt = Receipt("СКАСУВАННЯ", answer);
             return answer;
@@ -157,6 +157,8 @@ namespace Terminal
             totals["Totals" + name + "Num"] = txns.Count();
             totals["Totals" + name + "Amt"] = txns.Sum(t => (long)t["Amount"]);
         }
+
+        static string Now() => System.DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss");
 
         static JObject Declined(uint responseCode) => new JObject { ["ResponseCode"] = responseCode };
 
@@ -182,7 +184,7 @@ namespace Terminal
             return new StringBuilder()
                 .AppendLine(title)
                 .AppendLine("ТЕРМІНАЛ: " + TerminalID + " МЕРЧАНТ: " + MerchantID)
-                .AppendLine("ДАТА: " + System.DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss"))
+                .AppendLine("ДАТА: " + Now())
                 .AppendLine("ОПЛАТИ: " + totals["TotalsDebitNum"] + " / " + Money(totals["TotalsDebitAmt"]))
                 .AppendLine("ПОВЕРНЕННЯ: " + totals["TotalsCreditNum"] + " / " + Money(totals["TotalsCreditAmt"]))
                 .AppendLine("СКАСУВАННЯ: " + totals["TotalsCancelledNum"] + " / " + Money(totals["TotalsCancelledAmt"]))
