@@ -168,6 +168,7 @@ namespace BPOS1Lib
                     BPOS1Lib = new ECRCommXLib.BPOS1Lib();
                     this.BPOS1Lib.SetErrorLang(0);
                     BPOS1Lib.CommClose();
+                    BPOS1Lib.CommOpenTCP(this.ipAddress, this.port);
                     int tries = 0;
                     while (BPOS1Lib.LastErrorCode != 0 && tries < 10)
                     {
@@ -601,7 +602,10 @@ namespace BPOS1Lib
                                     && posStatus.Amount != 0
                                     && posStatus.emvAID!=null)
                                 {
-                                    totalAmount += posStatus.Amount;
+                                    if (posStatus.TxnType == 2 || posStatus.TxnType == 3) // refund, void
+                                        totalAmount -= posStatus.Amount;
+                                    else
+                                        totalAmount += posStatus.Amount;
                                 }
                             }
 

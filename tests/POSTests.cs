@@ -35,7 +35,7 @@ namespace BPOS1Lib.Tests
         public void Dispose()
         {
             CultureInfo.DefaultThreadCurrentCulture = null;
-            terminal.Kill();
+            if (!terminal.HasExited) terminal.Kill();
             Directory.Delete(folder, true);
         }
 
@@ -109,6 +109,19 @@ namespace BPOS1Lib.Tests
         }
 
         [Fact]
+        public async Task ZBalance_WithTheTerminalUnreachable_ReportsTheFailedConnectionAndSettlesNothing()
+        {
+            terminal.Kill();
+            terminal.WaitForExit();
+            bool? connected = null;
+            // connectionState(false) comes just before the MessageBox, which needs a display: stop there.
+            pos.connectionState += c => { connected = c; if (!c) throw new OperationCanceledException(); };
+            await Assert.ThrowsAsync<OperationCanceledException>(() => pos.ZBalance(1));
+            Assert.False(connected);
+            Assert.DoesNotContain(Directory.GetFiles(folder, "*", SearchOption.AllDirectories), f => f.Contains("ZBalances"));
+        }
+
+        [Fact]
         public async Task GetTerminalInfo_ChecksTheHostLinkAndLogsTerminalInfo()
         {
             await pos.GetTerminalInfo();
@@ -147,16 +160,18 @@ namespace BPOS1Lib.Tests
         [Theory]
         [InlineData("uk-UA")]
         [InlineData("en-US")]
-        public async Task TodaysLog_FindsTheInvoiceByRrnAndTotalsTheDay(string culture)
+        public async Task TodaysLog_FindsTheInvoiceByRrnAndTotalsTheDayLessVoidsAndRefunds(string culture)
         {
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = new CultureInfo(culture);
             await pos.Purchase(1500);
             string rrn = pos.PosStatus.rrn;
             uint invoice = pos.PosStatus.InvoiceNum;
             await pos.Purchase(700);
+            await pos.Void(pos.PosStatus.InvoiceNum, 1);
+            await pos.Refund(300, 1, rrn);
             Assert.Equal(invoice, pos.GetInvoiceNumberByRrn(rrn));
             Assert.Equal(0u, pos.GetInvoiceNumberByRrn("000000000000"));
-            Assert.Equal(2200m, pos.GetTotalToday());
+            Assert.Equal(1200m, pos.GetTotalToday()); // 1500 + 700, less the void of 700 and the refund of 300
         }
     }
 }

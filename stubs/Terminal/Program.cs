@@ -129,16 +129,8 @@ namespace Terminal
         {
             JObject txn = batch.FirstOrDefault(t => (uint)t["InvoiceNum"] == invoiceNum && t["Cancelled"] == null);
             if (txn == null) return Declined(25);
+            var answer = new JObject(txn) { ["TxnType"] = VoidType, ["DateTime"] = Now() };
             txn["Cancelled"] = true;
-            var answer = new JObject
-            {
-                ["TxnType"] = VoidType,
-                ["Amount"] = txn["Amount"],
-                ["InvoiceNum"] = invoiceNum,
-                ["rrn"] = txn["rrn"],
-                ["AuthCode"] = txn["AuthCode"],
-                ["DateTime"] = Now()
-            };
             receipt = Receipt("СКАСУВАННЯ", answer);
             return answer;
         }
