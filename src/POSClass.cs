@@ -369,9 +369,6 @@ namespace BPOS1Lib
                     PosStatus.ResponseCode = this.BPOS1Lib.ResponseCode;
                     PosStatus.TerminalID = this.BPOS1Lib.TerminalID;
                     PosStatus.MerchantID = this.BPOS1Lib.MerchantID;
-                    PosStatus.ResponseCode = this.BPOS1Lib.ResponseCode;
-                    PosStatus.TerminalID = this.BPOS1Lib.TerminalID;
-                    PosStatus.MerchantID = this.BPOS1Lib.MerchantID;
                     PosStatus.pan = this.BPOS1Lib.pan;
                     PosStatus.rrn = this.BPOS1Lib.rrn;
                     PosStatus.AuthCode = this.BPOS1Lib.AuthCode;
@@ -386,7 +383,7 @@ namespace BPOS1Lib
                     PosStatus.TotalsCreditAmt = this.BPOS1Lib.TotalsCreditAmt;
                     PosStatus.TotalsCancelledNum = this.BPOS1Lib.TotalsCancelledNum;
                     PosStatus.TotalsCancelledAmt = this.BPOS1Lib.TotalsCancelledAmt;
-                    System.Threading.Thread.Sleep(500);
+                    Thread.Sleep(500);
                     PosStatus.SignVerif = this.BPOS1Lib.SignVerif;
                     PosStatus.TxnNum = this.BPOS1Lib.TxnNum;
                     PosStatus.Amount = this.BPOS1Lib.Amount;
