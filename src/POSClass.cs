@@ -112,7 +112,7 @@ namespace BPOS1Lib
                         return;
 
 
-                    BPOS1Lib.Void(invoiceNum, (byte)merchantId);
+                    BPOS1Lib.Void(invoiceNum, merchantId);
                     WaitResponse();
                     ReturnValues();
                     BPOS1Lib.ReqCurrReceipt();
@@ -272,8 +272,7 @@ namespace BPOS1Lib
                     Thread.Sleep(500);
                     ReturnValues();
                     
-                    string jsonTest = BPOS1Lib.TerminalInfo;
-                    LogData(jsonTest);
+                    LogData(BPOS1Lib.TerminalInfo);
                     BPOS1Lib.CommClose();
                 }
             });
@@ -306,8 +305,7 @@ namespace BPOS1Lib
                     BPOS1Lib.GetBatchTotals(1);
                     WaitResponse();
                     ReturnValues();
-                    string jsonTest = BPOS1Lib.TerminalInfo;
-                    LogData(jsonTest);
+                    LogData(BPOS1Lib.TerminalInfo);
                     BPOS1Lib.CommClose();
                 }
             });
@@ -338,8 +336,7 @@ namespace BPOS1Lib
                     BPOS1Lib.GetTxnNum();
                     Thread.Sleep(100);
                     ReturnValues();
-                    string jsonTest = BPOS1Lib.TerminalInfo;
-                    LogData(jsonTest);
+                    LogData(BPOS1Lib.TerminalInfo);
                     BPOS1Lib.CommClose();
                 }
             });
@@ -624,8 +621,7 @@ namespace BPOS1Lib
         #region Response codes
         public string GetResponseMsg(uint code)
         {
-            var temp = responseCodes.Where(val => { return val.Key == code; }).Select(val => { return val.Value; });
-            return temp.FirstOrDefault<string>();
+            return responseCodes.Where(val => val.Key == code).Select(val => val.Value).FirstOrDefault();
         }
         private void Init()
         {
