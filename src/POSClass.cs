@@ -22,7 +22,7 @@ namespace BPOS1Lib
         public string ipAddress = "10.88.1.182";
         public string port = "2000";
         public byte merchantID = 1;
-        int BoudRate = 115200;
+        int BaudRate = 115200;
         private int LastStatMsgCode = 0;
         private string LastStatMsgDescription = "";
         ECRCommXLib.BPOS1Lib BPOS1Lib = new ECRCommXLib.BPOS1Lib();
